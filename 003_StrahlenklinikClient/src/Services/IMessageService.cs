@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace StrahlenklinikClient.Services;
+
+public interface IMessageService
+{
+    /// <summary>
+    /// The only message this abstraction offers is an error with a title.
+    /// </summary>
+    void ShowError(string title, string message);
+}
