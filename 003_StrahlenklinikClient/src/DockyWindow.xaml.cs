@@ -233,7 +233,7 @@ public partial class DockyWindow : Window
 
     internal void EnsureOnScreen()
     {
-        WindowPlacement.EnsureOnScreen(this);
+        DockyWindowPlacement.EnsureOnScreen(this);
     }
 
     private void Header_OnMouseDown(object sender, MouseButtonEventArgs e)

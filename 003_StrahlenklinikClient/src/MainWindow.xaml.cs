@@ -149,7 +149,7 @@ public partial class MainWindow : Window, ITestHookHost
                     }),
                     new JsonSerializerOptions { WriteIndented = true });
             }
-            return new DebugContext(PdfPath: pdfPath, PaceFieldJson: paceJson);
+            return new DebugContext(AnalyzedPdfPath: pdfPath, PaceFieldsJson: paceJson, FhirJson: null, GeneratedWordPath: null);
         }
         catch (Exception ex)
         {
@@ -164,7 +164,7 @@ public partial class MainWindow : Window, ITestHookHost
     /// </summary>
     private async void MainWindow_OnLoaded(object sender, RoutedEventArgs e)
     {
-        WindowPlacement.EnsureOnScreen(this);
+        DockyWindowPlacement.EnsureOnScreen(this);
 
         // Create the secondary results window.
         _dockyWindow = new DockyWindow(this, _viewModel);

@@ -114,7 +114,7 @@ public static class UpdateService
             }
 
             var available = IsUpdateAvailable(current, manifest.Version);
-            return new UpdateCheckResult(available ? UpdateStatus.Available : UpdateStatus.UpToDate, current, manifest.Version, manifest.Url, manifest.Notes, manifest.Mandatory);
+            return new UpdateCheckResult(available ? UpdateStatus.UpdateAvailable : UpdateStatus.UpToDate, current, manifest.Version, manifest.Url, manifest.Notes, manifest.Mandatory);
         }
         catch (Exception)
         {

@@ -146,14 +146,14 @@ public sealed class UiInteractionCapture
             var element = e.OriginalSource as DependencyObject;
             var position = PositionIn(e);
             session.RecordUi(
-                eventType: type,
-                elementId: ElementIdentity.Describe(element),
-                elementType: ElementIdentity.TypeOf(element),
-                elementText: ElementIdentity.IsSensitive(element) ? null : ElementIdentity.TextOf(element),
-                mouseX: position?.X, mouseY: position?.Y,
-                mouseButton: e.ChangedButton.ToString().ToLowerInvariant(),
-                key: null, inputText: null,
-                sensitive: ElementIdentity.IsSensitive(element));
+                type: type,
+                target: ElementIdentity.Describe(element),
+                targetType: ElementIdentity.TypeOf(element),
+                targetText: ElementIdentity.IsSensitive(element) ? null : ElementIdentity.TextOf(element),
+                x: position?.X, y: position?.Y,
+                button: e.ChangedButton.ToString().ToLowerInvariant(),
+                key: null, value: null,
+                forceMask: ElementIdentity.IsSensitive(element));
         }
         catch (Exception) { }
         // Returns true even if RecordUi threw, so OnUserAction still fires for that click.
@@ -186,7 +186,7 @@ public sealed class UiInteractionCapture
             session.RecordUi("key-down", ElementIdentity.Describe(element), ElementIdentity.TypeOf(element),
                 null, null, null, null,
                 key: sensitive ? null : DescribeKey(e),
-                inputText: null, sensitive: sensitive);
+                value: null, forceMask: sensitive);
         }
         catch (Exception) { }
     }
@@ -221,7 +221,7 @@ public sealed class UiInteractionCapture
             var sensitive = ElementIdentity.IsSensitive(element);
             session.RecordUi("text-input", ElementIdentity.Describe(element), ElementIdentity.TypeOf(element),
                 null, null, null, null, key: null,
-                inputText: sensitive ? null : e.Text, sensitive: sensitive);
+                value: sensitive ? null : e.Text, forceMask: sensitive);
         }
         catch (Exception) { }
     }
@@ -260,7 +260,7 @@ public sealed class UiInteractionCapture
         if (session == null || sender is not ToggleButton toggle) return;
         try
         {
-            // The state goes into the inputText slot, and an indeterminate state (IsChecked null)
+            // The state goes into the value slot, and an indeterminate state (IsChecked null)
             // is written as "unchecked".
             session.RecordUi("app-action", ElementIdentity.Describe(toggle), ElementIdentity.TypeOf(toggle),
                 ElementIdentity.TextOf(toggle), null, null, null, null,

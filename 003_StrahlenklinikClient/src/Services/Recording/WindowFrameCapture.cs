@@ -3,6 +3,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using GarneLia;
 using GarneLia.Tracks;
+using Microsoft.Web.WebView2.Wpf;
 
 namespace StrahlenklinikClient.Services.Recording;
 
