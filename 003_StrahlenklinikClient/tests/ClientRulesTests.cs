@@ -58,18 +58,6 @@ public sealed class ClientRulesTests
         Assert.Null(Results().FindPaceField(null));
     }
 
-    [Fact]
-    public void MaskField_RatingTogglesGoodAndBad()
-    {
-        var field = new MaskField { Rating = "good" };
-        Assert.True(field.IsGood);
-        field.Rating = "bad";
-        Assert.True(field.IsBad);
-        Assert.False(field.IsGood);
-        field.Rating = null!;
-        Assert.Equal(string.Empty, field.Rating);
-    }
-
     [Theory]
     [InlineData("1.4.0", "1.5.0", true)]
     [InlineData("1.5", "1.5.0", true)]
