@@ -11,6 +11,7 @@ public sealed class WaveVoiceTrack : IDisposable
     private const int HeaderBytes = 44;
     private readonly FileStream _stream;
     private readonly object _gate = new();
+    private readonly int _bitsPerSample;
     private bool _disposed;
 
     public WaveVoiceTrack(string path, int sampleRate, int channels, int bitsPerSample)
@@ -18,7 +19,7 @@ public sealed class WaveVoiceTrack : IDisposable
         Path = path;
         SampleRate = sampleRate;
         Channels = channels;
-        BitsPerSample = bitsPerSample;
+        _bitsPerSample = bitsPerSample;
         _stream = new FileStream(path, FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
         WriteHeader(0);
     }
@@ -32,9 +33,6 @@ public sealed class WaveVoiceTrack : IDisposable
     /// <summary>Channel count.</summary>
     public int Channels { get; }
 
-    /// <summary>Bits per sample.</summary>
-    public int BitsPerSample { get; }
-
     /// <summary>Bytes of sample data written so far.</summary>
     public long DataBytes { get; private set; }
 
@@ -43,7 +41,7 @@ public sealed class WaveVoiceTrack : IDisposable
     {
         get
         {
-            var bytesPerSecond = (long)SampleRate * Channels * BitsPerSample / 8;
+            var bytesPerSecond = (long)SampleRate * Channels * _bitsPerSample / 8;
             return bytesPerSecond <= 0 ? 0 : DataBytes * 1000 / bytesPerSecond;
         }
     }
@@ -61,7 +59,7 @@ public sealed class WaveVoiceTrack : IDisposable
 
     private void WriteHeader(long dataBytes)
     {
-        var blockAlign = (short)(Channels * BitsPerSample / 8);
+        var blockAlign = (short)(Channels * _bitsPerSample / 8);
         using var writer = new BinaryWriter(_stream, Encoding.ASCII, leaveOpen: true);
         _stream.Position = 0;
         writer.Write(Encoding.ASCII.GetBytes("RIFF"));
@@ -73,7 +71,7 @@ public sealed class WaveVoiceTrack : IDisposable
         writer.Write(SampleRate);
         writer.Write(SampleRate * blockAlign);
         writer.Write(blockAlign);
-        writer.Write((short)BitsPerSample);
+        writer.Write((short)_bitsPerSample);
         writer.Write(Encoding.ASCII.GetBytes("data"));
         writer.Write((uint)dataBytes);
         writer.Flush();

@@ -9,7 +9,7 @@ namespace StrahlenklinikClient.Services;
 /// </summary>
 public sealed class AppConfig
 {
-    public const string FileName = "appsettings.json";
+    private const string FileName = "appsettings.json";
 
     private AppConfig(Uri baseUri)
     {

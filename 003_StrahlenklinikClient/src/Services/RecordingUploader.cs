@@ -12,7 +12,7 @@ namespace StrahlenklinikClient.Services;
 /// </summary>
 public sealed class RecordingUploader
 {
-    public const string UploadPath = "api/debug/recordings";
+    private const string UploadPath = "api/debug/recordings";
     private readonly HttpClient _http;
     private readonly Action<string> _log;
 

@@ -46,7 +46,7 @@ public sealed class AsyncRelayCommand : ICommand
     public async void Execute(object? parameter) => await ExecuteAsync();
 
     /// <summary>Runs the action unless it is running already or cannot execute.</summary>
-    public async Task ExecuteAsync()
+    private async Task ExecuteAsync()
     {
         if (!CanExecute(null)) return;
         _isRunning = true;
