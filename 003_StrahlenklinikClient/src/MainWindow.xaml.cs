@@ -253,6 +253,11 @@ public partial class MainWindow : Window, ITestHookHost
     private void RecordSession_OnClick(object sender, RoutedEventArgs e)
     {
         Recording.Toggle();
+        // The switch shows whether a recording runs, also after a failed start.
+        if (sender is System.Windows.Controls.Primitives.ToggleButton toggle)
+        {
+            toggle.IsChecked = GarneLia.RecordingHub.Instance.IsRecording;
+        }
     }
 
     private async void SaveEditedDocx_OnClick(object sender, RoutedEventArgs e)
@@ -664,6 +669,22 @@ public partial class MainWindow : Window, ITestHookHost
         }
     }
 
+
+    /// <summary>
+    /// Asks the view model to download the server-rendered Pace sheet as a PDF.
+    /// </summary>
+    private async void DownloadPaceSheet_OnClick(object sender, RoutedEventArgs e)
+    {
+        await _viewModel.DownloadPaceSheetAsync();
+    }
+
+    /// <summary>
+    /// Asks the view model to download the filled original Pace template as a PDF.
+    /// </summary>
+    private async void DownloadPaceTemplate_OnClick(object sender, RoutedEventArgs e)
+    {
+        await _viewModel.DownloadPaceTemplateSheetAsync();
+    }
 
     /// <summary>
     /// Asks the view model to download the filled Pace template as a .docx.

@@ -82,6 +82,17 @@ public sealed class ApiClientTests
     }
 
     [Fact]
+    public async Task FieldCorrections_ReportOnlyWhatTheServerSaved()
+    {
+        var corrections = new[] { new FieldCorrection("mask", "tnmN", "N1", null, false) };
+        var (client, handler) = Client(HttpStatusCode.OK, """{"saved":0}""");
+
+        Assert.Equal(0, await client.SubmitFieldCorrectionsAsync(corrections, CancellationToken.None));
+        Assert.Contains("\"fieldKey\":\"tnmN\"", handler.RequestBody);
+        await Assert.ThrowsAsync<InvalidDataException>(() => Client(HttpStatusCode.OK, "{}").Client.SubmitFieldCorrectionsAsync(corrections, CancellationToken.None));
+    }
+
+    [Fact]
     public async Task PaceDownload_ReturnsTheDocumentBytes()
     {
         var (client, handler) = Client(HttpStatusCode.OK, "DOCX-BYTES");

@@ -25,6 +25,7 @@ public sealed class ClientRulesTests
         var results = Results();
         results.MaskFields[0].Rating = "good";
         results.MaskFields[1].Rating = "bad";
+        results.FindPaceField("dose")!.ApplyDockyValue("70 Gy");
         results.FindPaceField("dose")!.Value = "66 Gy";
         results.FindPaceField("BOOST")!.Checked = true;
         results.FindPaceField("chat")!.ApplyDockyValue("neu");
@@ -34,12 +35,15 @@ public sealed class ClientRulesTests
         Assert.Equal(new[]
         {
             new FieldCorrection("mask", "tnmT", "pT2", "pT2", true),
-            new FieldCorrection("mask", "tnmN", "N1", "N1", false),
+            new FieldCorrection("mask", "tnmN", "N1", null, false),
             new FieldCorrection("pace", "Dose", "60 Gy", "66 Gy", false),
             new FieldCorrection("pace", "boost", "false", "true", false),
         }, corrections);
         Assert.Equal(3, results.VisiblePaceFields.Count);
         Assert.True(results.HasUsablePaceValues);
+        // Only the field without a key, which the exports leave out, still has a value.
+        foreach (var field in results.VisiblePaceFields) { field.Value = null; field.Checked = null; }
+        Assert.False(results.HasUsablePaceValues);
     }
 
     [Fact]

@@ -69,20 +69,23 @@ public sealed class TestHookAndUploadTests : IDisposable
         Assert.Equal(HttpStatusCode.BadRequest, await Post("checkbox", """{"key":"boost"}"""));
         Assert.Equal(HttpStatusCode.NotFound, await Post("unbekannt", "{}"));
 
-        // Replay: only the RecordEventTypes entries call the host, each followed by a wait.
+        // Replay of a ui.jsonl as the client writes it: only the RecordEventTypes entries call the host,
+        // each followed by a wait; plain-text values and a checkbox back to unset are passed over.
         host.Calls.Clear();
-        var recording = Path.Combine(_dir, "rec");
-        Directory.CreateDirectory(recording);
-        File.WriteAllLines(Path.Combine(recording, "ui.jsonl"), new[]
-        {
-            """{"t":0,"type":"window-bounds","width":800,"height":600}""",
-            """{"t":5,"type":"pdf-selected","value":"{\"name\":\"a.pdf\",\"path\":\"/tmp/a.pdf\"}"}""",
-            """{"t":9,"type":"mouse-down","target":"MainWindow/Analyze"}""",
-            """{"t":10,"type":"analyze","value":"{\"path\":\"/tmp/a.pdf\"}"}""",
-            """{"t":20,"type":"field-set","value":"{\"key\":\"dose\",\"value\":\"70 Gy\"}"}""",
-            """{"t":30,"type":"checkbox","value":"{\"key\":\"boost\",\"checked\":false}"}""",
-            """{"t":40,"type":"docky","value":"{\"action\":\"close\"}"}""",
-        });
+        var recorder = SessionRecorder.Start(new RecordingOptions { RootDirectory = _dir, ClientVersion = "1.2.3" });
+        void Interaction(string type, params (string Key, object? Value)[] payload) =>
+            recorder.RecordUi(type, value: JsonSerializer.Serialize(payload.ToDictionary(p => p.Key, p => p.Value)));
+        recorder.RecordUi("window-bounds", width: 800, height: 600);
+        Interaction(RecordEventTypes.PdfSelected, ("name", "a.pdf"), ("path", "/tmp/a.pdf"));
+        recorder.RecordUi("key-down", "MainWindow/PatientSearch", "TextBox", key: "G", value: "G");
+        Interaction(RecordEventTypes.Analyze, ("path", "/tmp/a.pdf"));
+        Interaction(RecordEventTypes.FieldSet, ("key", "dose"), ("value", "70 Gy"));
+        Interaction(RecordEventTypes.Checkbox, ("key", "boost"), ("checked", false));
+        Interaction(RecordEventTypes.Checkbox, ("key", "boost"), ("checked", null));
+        recorder.RecordUi("app-action", "MainWindow/RecordToggle", "ToggleButton", value: "unchecked");
+        Interaction(RecordEventTypes.Docky, ("action", "close"));
+        recorder.RecordUi("app-action", "MainWindow/RecordToggle", "ToggleButton", value: "unchecked");
+        var recording = recorder.Stop().Directory;
         var replay = await http.PostAsync("replay", new StringContent(JsonSerializer.Serialize(new { recording })));
         Assert.Equal(5, JsonDocument.Parse(await replay.Content.ReadAsStringAsync()).RootElement.GetProperty("replayed").GetInt32());
         Assert.Equal(new[] { "open /tmp/a.pdf", "wait True", "analyze", "wait True", "field dose=70 Gy", "wait True",

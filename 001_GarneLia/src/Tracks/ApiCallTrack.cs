@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace GarneLia.Tracks;
 
 /// <summary>
@@ -8,21 +10,48 @@ namespace GarneLia.Tracks;
 public sealed class ApiCallEntry
 {
     /// <summary>Timeline time in ms when the request was sent.</summary>
+    [JsonPropertyName("t")]
     public long T { get; set; }
+
+    [JsonPropertyName("durationMs")]
     public long DurationMs { get; set; }
+
+    [JsonPropertyName("method")]
     public string Method { get; set; } = string.Empty;
+
+    [JsonPropertyName("url")]
     public string Url { get; set; } = string.Empty;
+
     /// <summary>HTTP status code; null when no answer arrived.</summary>
+    [JsonPropertyName("status")]
     public int? Status { get; set; }
+
+    [JsonPropertyName("requestContentType")]
     public string? RequestContentType { get; set; }
+
+    [JsonPropertyName("requestBody")]
     public string? RequestBody { get; set; }
+
+    [JsonPropertyName("requestBodyEncoding")]
     public string? RequestBodyEncoding { get; set; }
+
+    [JsonPropertyName("requestBodyAsset")]
     public string? RequestBodyAsset { get; set; }
+
+    [JsonPropertyName("responseContentType")]
     public string? ResponseContentType { get; set; }
+
+    [JsonPropertyName("responseBody")]
     public string? ResponseBody { get; set; }
+
+    [JsonPropertyName("responseBodyEncoding")]
     public string? ResponseBodyEncoding { get; set; }
+
+    [JsonPropertyName("responseBodyAsset")]
     public string? ResponseBodyAsset { get; set; }
+
     /// <summary>Exception type and message of a failed call.</summary>
+    [JsonPropertyName("error")]
     public string? Error { get; set; }
 }
 

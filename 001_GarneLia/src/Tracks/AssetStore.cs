@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using System.Text.Json.Serialization;
 
 namespace GarneLia.Tracks;
 
@@ -6,18 +7,33 @@ namespace GarneLia.Tracks;
 public sealed class AssetEntry
 {
     /// <summary>Timeline time in ms.</summary>
+    [JsonPropertyName("t")]
     public long T { get; set; }
+
     /// <summary>What the asset is, e.g. "pdf-loaded" or "api-response".</summary>
+    [JsonPropertyName("kind")]
     public string Kind { get; set; } = string.Empty;
+
     /// <summary>Original file name.</summary>
+    [JsonPropertyName("name")]
     public string Name { get; set; } = string.Empty;
+
     /// <summary>Path relative to the recording folder (assets/…); null when the content was not copied.</summary>
+    [JsonPropertyName("file")]
     public string? File { get; set; }
+
+    [JsonPropertyName("size")]
     public long Size { get; set; }
+
     /// <summary>Lower-case hex SHA-256 of the content.</summary>
+    [JsonPropertyName("sha256")]
     public string Sha256 { get; set; } = string.Empty;
+
+    [JsonPropertyName("contentType")]
     public string? ContentType { get; set; }
+
     /// <summary>Where the content came from on disk, when it was a file.</summary>
+    [JsonPropertyName("sourcePath")]
     public string? SourcePath { get; set; }
 }
 

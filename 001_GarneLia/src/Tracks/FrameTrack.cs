@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using System.Text.Json.Serialization;
 
 namespace GarneLia.Tracks;
 
@@ -6,18 +7,37 @@ namespace GarneLia.Tracks;
 public sealed class FrameEntry
 {
     /// <summary>Timeline time in ms.</summary>
+    [JsonPropertyName("t")]
     public long T { get; set; }
+
     /// <summary>Window id (the window's type name).</summary>
+    [JsonPropertyName("window")]
     public string Window { get; set; } = string.Empty;
+
+    [JsonPropertyName("title")]
     public string? Title { get; set; }
+
     /// <summary>Picture path relative to the recording folder (frames/…).</summary>
+    [JsonPropertyName("file")]
     public string File { get; set; } = string.Empty;
+
+    [JsonPropertyName("pixelHash")]
     public string PixelHash { get; set; } = string.Empty;
+
+    [JsonPropertyName("width")]
     public int Width { get; set; }
+
+    [JsonPropertyName("height")]
     public int Height { get; set; }
+
+    [JsonPropertyName("bytes")]
     public long Bytes { get; set; }
+
+    [JsonPropertyName("maskedRegions")]
     public int MaskedRegions { get; set; }
+
     /// <summary>Why part of the picture is missing (e.g. an embedded browser not captured); null when complete.</summary>
+    [JsonPropertyName("incomplete")]
     public string? Incomplete { get; set; }
 }
 

@@ -1,22 +1,49 @@
+using System.Text.Json.Serialization;
+
 namespace GarneLia.Tracks;
 
 /// <summary>One line of ui.jsonl.</summary>
 public sealed class UiEventEntry
 {
     /// <summary>Timeline time in ms.</summary>
+    [JsonPropertyName("t")]
     public long T { get; set; }
+
+    [JsonPropertyName("type")]
     public string Type { get; set; } = string.Empty;
+
+    [JsonPropertyName("target")]
     public string? Target { get; set; }
+
+    [JsonPropertyName("targetType")]
     public string? TargetType { get; set; }
+
+    [JsonPropertyName("targetText")]
     public string? TargetText { get; set; }
+
+    [JsonPropertyName("x")]
     public double? X { get; set; }
+
+    [JsonPropertyName("y")]
     public double? Y { get; set; }
+
+    [JsonPropertyName("button")]
     public string? Button { get; set; }
+
+    [JsonPropertyName("key")]
     public string? Key { get; set; }
+
+    [JsonPropertyName("value")]
     public string? Value { get; set; }
+
     /// <summary>True when text, key and value were withheld because the target holds personal data.</summary>
+    [JsonPropertyName("masked")]
     public bool? Masked { get; set; }
+
+    [JsonPropertyName("width")]
     public double? Width { get; set; }
+
+    [JsonPropertyName("height")]
     public double? Height { get; set; }
 }
 

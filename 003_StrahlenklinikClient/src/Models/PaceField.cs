@@ -32,6 +32,7 @@ public sealed class PaceField : ObservableObject, IJsonOnDeserialized
         set
         {
             if (!SetProperty(ref _value, value)) return;
+            IsDockyEdited = false;
             OnPropertyChanged(nameof(HasValue));
             OnPropertyChanged(nameof(IsEdited));
         }
@@ -44,7 +45,9 @@ public sealed class PaceField : ObservableObject, IJsonOnDeserialized
         get => _checked;
         set
         {
-            if (SetProperty(ref _checked, value)) OnPropertyChanged(nameof(IsEdited));
+            if (!SetProperty(ref _checked, value)) return;
+            IsDockyEdited = false;
+            OnPropertyChanged(nameof(IsEdited));
         }
     }
 
@@ -88,7 +91,7 @@ public sealed class PaceField : ObservableObject, IJsonOnDeserialized
     /// <summary>The check the server sent.</summary>
     internal bool? ServerChecked => _serverChecked;
 
-    /// <summary>Whether Docky's chat last set this field.</summary>
+    /// <summary>Whether Docky's chat last set this field; a change of the value or the check clears it.</summary>
     [JsonIgnore]
     public bool IsDockyEdited
     {

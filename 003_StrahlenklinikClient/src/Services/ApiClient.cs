@@ -62,7 +62,8 @@ public sealed class ApiClient
     {
         var request = new
         {
-            messages = messages.Select(m => new { role = m.Role, content = m.Content }),
+            // A snapshot: the body is written later, off the UI thread, and again on a retry.
+            messages = messages.Select(m => new { role = m.Role, content = m.Content }).ToList(),
             documentText,
             extraction = extractionJson,
             paceFields = PaceFieldsPayload(paceFields ?? Enumerable.Empty<PaceField>()),
@@ -91,13 +92,13 @@ public sealed class ApiClient
         IReadOnlyList<WordRegion>? regions, CancellationToken cancellationToken) =>
         PostForBytesAsync("api/medical/pace/template-docx", new { fields = PaceFieldsPayload(fields), patient, regions }, cancellationToken);
 
-    /// <summary>Stores field corrections for fine-tuning (<c>POST api/medical/field-corrections</c>); returns how many were saved.</summary>
+    /// <summary>Stores field corrections for fine-tuning (<c>POST api/medical/field-corrections</c>); returns how many the server says it saved.</summary>
     public async Task<int> SubmitFieldCorrectionsAsync(IReadOnlyList<FieldCorrection> corrections, CancellationToken cancellationToken)
     {
         var answer = await PostJsonAsync<JsonElement>("api/medical/field-corrections", new { corrections }, cancellationToken);
         return answer.ValueKind == JsonValueKind.Object && answer.TryGetProperty("saved", out var saved) && saved.TryGetInt32(out var count)
             ? count
-            : corrections.Count;
+            : throw new InvalidDataException("Die Antwort des Servers nennt keine Zahl gespeicherter Korrekturen.");
     }
 
     /// <summary>Patients whose name matches the query (<c>GET api/medical/patients?query=…</c>).</summary>

@@ -152,7 +152,8 @@ public sealed class TestHookServer : IDisposable
     /// <summary>
     /// Replays a recording's ui.jsonl: every entry whose type is one of <see cref="RecordEventTypes"/>
     /// calls the host action its type names with the entry's value (the payload JSON), waiting for a
-    /// stable client after each. Returns the number of actions replayed.
+    /// stable client after each. Other entries, whose value is plain text, and a checkbox entry back to
+    /// unset are passed over. Returns the number of actions replayed.
     /// </summary>
     private async Task<int> ReplayAsync(string recordingDirectory)
     {
@@ -165,9 +166,15 @@ public sealed class TestHookServer : IDisposable
             if (string.IsNullOrWhiteSpace(line)) continue;
             using var entry = JsonDocument.Parse(line);
             var type = entry.RootElement.TryGetProperty("type", out var t) ? t.GetString() : null;
+            // Other entries (key-down, text-input, app-action, ...) hold plain text in their value slot.
+            if (type is not (RecordEventTypes.PdfSelected or RecordEventTypes.Analyze or RecordEventTypes.FieldSet
+                or RecordEventTypes.Checkbox or RecordEventTypes.TabSwitch or RecordEventTypes.Docky)) continue;
             var payload = entry.RootElement.TryGetProperty("value", out var v) && v.ValueKind == JsonValueKind.String
                 ? Parse(v.GetString()!)
                 : default;
+            // A checkbox recorded back to unset (checked: null) has no state to set.
+            if (type == RecordEventTypes.Checkbox && payload.ValueKind == JsonValueKind.Object
+                && payload.TryGetProperty("checked", out var c) && c.ValueKind == JsonValueKind.Null) continue;
             Task? action = type switch
             {
                 RecordEventTypes.PdfSelected => _host.OpenAsync(Text(payload, "path")),

@@ -36,8 +36,8 @@ public sealed class ResultsViewModel : ObservableObject
     /// <summary>The PACE fields the view lists and the exports send: those with a key.</summary>
     public IReadOnlyList<PaceField> VisiblePaceFields { get; }
 
-    /// <summary>Whether any PACE field has a value or a ticked checkbox.</summary>
-    public bool HasUsablePaceValues => PaceFields.Any(f => f.IsCheckbox ? f.Checked == true : f.HasValue);
+    /// <summary>Whether any visible PACE field has a value or a ticked checkbox.</summary>
+    public bool HasUsablePaceValues => VisiblePaceFields.Any(f => f.IsCheckbox ? f.Checked == true : f.HasValue);
 
     /// <summary>Similar historical patients, filled after the analysis.</summary>
     public ObservableCollection<SimilarPatient> SimilarPatients { get; } = new();
@@ -54,14 +54,15 @@ public sealed class ResultsViewModel : ObservableObject
     }
 
     /// <summary>
-    /// The mask fields rated good (correct) or bad (wrong), then the PACE fields the doctor changed
-    /// by hand, with the server's and the doctor's value. Docky's edits are not the doctor's.
+    /// The mask fields rated good (correct, the value kept as the corrected one) or bad (wrong, no
+    /// corrected value), then the PACE fields the doctor changed by hand, with the server's and the
+    /// doctor's value. Docky's edits are not the doctor's, unless the doctor changed the field after.
     /// </summary>
     public List<FieldCorrection> BuildFieldCorrections()
     {
         var corrections = MaskFields
             .Where(f => f.IsGood || f.IsBad)
-            .Select(f => new FieldCorrection("mask", f.Key, f.Value, f.Value, f.IsGood))
+            .Select(f => new FieldCorrection("mask", f.Key, f.Value, f.IsGood ? f.Value : null, f.IsGood))
             .ToList();
         corrections.AddRange(PaceFields
             .Where(f => f.IsEdited && !f.IsDockyEdited)
