@@ -30,19 +30,21 @@ public sealed class RecordingHub
     /// <summary>Starts the session recording and returns it.</summary>
     public SessionRecorder Start(RecordingOptions options, Audio.IVoiceCaptureSource? voiceSource = null)
     {
+        SessionRecorder recorder;
         lock (_lock)
         {
             // Only a running recorder blocks a new start. A stopped recorder left in the slot is
             // simply replaced.
             if (_current is { IsRecording: true })
                 throw new InvalidOperationException("Es läuft bereits eine Aufnahme.");
-            _current = SessionRecorder.Start(options, voiceSource);
+            recorder = SessionRecorder.Start(options, voiceSource);
+            _current = recorder;
         }
 
         // Raised outside the lock, so a handler that reads Current or calls Stop does not block on
-        // it.
+        // it. The recorder started here is returned even if such a handler has cleared the slot.
         StateChanged?.Invoke(this, EventArgs.Empty);
-        return _current;
+        return recorder;
     }
 
     /// <summary>Stops the active recording (no-op when off).</summary>

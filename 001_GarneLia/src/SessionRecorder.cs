@@ -73,9 +73,17 @@ public sealed class SessionRecorder : IDisposable
         if (options == null) throw new ArgumentNullException(nameof(options));
 
         var recorder = new SessionRecorder(options);
-        // Failures while creating the directory or opening the track files are not caught here and
-        // propagate to the caller.
-        recorder.Initialise(voiceSource);
+        // Failures while creating the directory or opening the track files propagate to the caller,
+        // after the track files already opened are closed again.
+        try { recorder.Initialise(voiceSource); }
+        catch
+        {
+            recorder._ui?.Dispose();
+            recorder._api?.Dispose();
+            recorder._assets?.Dispose();
+            recorder._frames?.Dispose();
+            throw;
+        }
         return recorder;
     }
 

@@ -431,15 +431,18 @@ public partial class MainWindow : Window, ITestHookHost
             return;
         }
 
+        // Read once: a later analysis may replace the cached string while the chunks are still
+        // being sent.
+        var pdfBase64 = _pendingPdfBase64;
         try
         {
             // Payloads up to 400,000 characters go to the viewer in one script call; anything
             // longer is sent in 200,000-character pieces. For example, 450,000 characters are sent
             // as 200,000 + 200,000 + 50,000, and 400,001 characters as 200,000 + 200,000 + 1.
-            if (_pendingPdfBase64.Length <= ScriptChunkThreshold)
+            if (pdfBase64.Length <= ScriptChunkThreshold)
             {
                 await PdfWebView.ExecuteScriptAsync(
-                    $"(async () => {{ await window.loadPdfBase64({JsonSerializer.Serialize(_pendingPdfBase64, ScriptSerializerOptions)}); return true; }})()");
+                    $"(async () => {{ await window.loadPdfBase64({JsonSerializer.Serialize(pdfBase64, ScriptSerializerOptions)}); return true; }})()");
             }
             else
             {
@@ -447,12 +450,14 @@ public partial class MainWindow : Window, ITestHookHost
                 // Each call is awaited so the chunks reach the page in sequence; reordering or
                 // skipping a call would hand pdf.js a corrupted base64 string.
                 await PdfWebView.ExecuteScriptAsync("window.beginPdfBase64Transfer();");
-                for (var offset = 0; offset < _pendingPdfBase64.Length; offset += ScriptChunkChars)
+                for (var offset = 0; offset < pdfBase64.Length; offset += ScriptChunkChars)
                 {
+                    // A newer document has replaced this one; its own call sends it from the start.
+                    if (!ReferenceEquals(pdfBase64, _pendingPdfBase64)) return;
                     // The last chunk is shorter, so Math.Min keeps Substring within the string's
                     // bounds.
-                    var len = Math.Min(ScriptChunkChars, _pendingPdfBase64.Length - offset);
-                    var chunk = _pendingPdfBase64.Substring(offset, len);
+                    var len = Math.Min(ScriptChunkChars, pdfBase64.Length - offset);
+                    var chunk = pdfBase64.Substring(offset, len);
                     await PdfWebView.ExecuteScriptAsync(
                         $"window.appendPdfBase64Chunk({JsonSerializer.Serialize(chunk, ScriptSerializerOptions)});");
                 }

@@ -50,14 +50,14 @@ public sealed class ChatMessage
 
         // [text](url) → text
         s = System.Text.RegularExpressions.Regex.Replace(s, @"\[([^\]]+)\]\([^)]*\)", "$1");
-        // Fett / Kursiv / Codespan
-        s = System.Text.RegularExpressions.Regex.Replace(s, @"(\*\*|\*|__|_|`)(.*?)\1", "$2");
         // Überschriften, Zitate, Aufzählungen
         s = System.Text.RegularExpressions.Regex.Replace(s, @"(?m)^\s{0,3}#{1,6}\s*", "");
         s = System.Text.RegularExpressions.Regex.Replace(s, @"(?m)^\s{0,3}>\s?", "");
         // Only "-" or "*" list markers followed by whitespace become bullets; numbered lists are
-        // left as they are.
+        // left as they are. Bullets go first, so a list marker is not paired with a later asterisk.
         s = System.Text.RegularExpressions.Regex.Replace(s, @"(?m)^\s{0,3}[-*]\s+", "• ");
+        // Fett / Kursiv / Codespan
+        s = System.Text.RegularExpressions.Regex.Replace(s, @"(\*\*|\*|__|_|`)(.*?)\1", "$2");
         // Übrig gebliebene Zeichen ohne Gegenstück
         s = s.Replace("**", "").Replace("`", "");
         return s.Trim();

@@ -437,6 +437,10 @@ public sealed class MainViewModel : ObservableObject
                 OnPropertyChanged(nameof(HasResults));
                 SubmitFeedbackCommand.RaiseCanExecuteChanged();
                 AddDocumentCommand.RaiseCanExecuteChanged();
+                SendChatCommand.RaiseCanExecuteChanged();
+                // Chat edits belong to the fields of the replaced result, so they can no longer be undone.
+                _chatEditUndo.Clear();
+                UndoChatEditCommand.RaiseCanExecuteChanged();
             }
         }
     }
@@ -500,20 +504,20 @@ public sealed class MainViewModel : ObservableObject
         ClearErrorBanner();
     }
 
-    public void SetSelectedPdf(string pdfPath)
+    public bool SetSelectedPdf(string pdfPath)
     {
         // Existence is checked before the extension. A file that passes both checks replaces any
-        // current result.
+        // current result; the return value tells whether it was taken.
         if (!File.Exists(pdfPath))
         {
             _messageService.ShowError("Dateifehler", "Die ausgewählte PDF-Datei wurde nicht gefunden.");
-            return;
+            return false;
         }
 
         if (!string.Equals(Path.GetExtension(pdfPath), ".pdf", StringComparison.OrdinalIgnoreCase))
         {
             _messageService.ShowError("Dateifehler", "Es können nur PDF-Dateien ausgewählt werden.");
-            return;
+            return false;
         }
 
         SelectedPdfPath = pdfPath;
@@ -530,6 +534,7 @@ public sealed class MainViewModel : ObservableObject
             session.RecordPdf(pdfPath, "pdf-loaded");
             session.RecordAppAction("pdf-selected", Path.GetFileName(pdfPath));
         }
+        return true;
     }
 
     /// <summary>
@@ -785,9 +790,9 @@ public sealed class MainViewModel : ObservableObject
     public async Task AnalyzeFileAsync(string pdfPath)
     {
         DiagnosticLog.Info("Analyse gestartet");
-        SetSelectedPdf(pdfPath);
-        // CanAnalyze blocks a second analysis while one is still running.
-        if (CanAnalyze())
+        // A rejected file is not analysed. CanAnalyze blocks a second analysis while one is still
+        // running.
+        if (SetSelectedPdf(pdfPath) && CanAnalyze())
         {
             await AnalyzePdfAsync(pdfPath);
         }

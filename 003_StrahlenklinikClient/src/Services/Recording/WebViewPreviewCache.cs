@@ -95,7 +95,8 @@ public sealed class WebViewPreviewCache : IDisposable
         }
         finally
         {
-            _captureGate.Release();
+            // After Dispose the gate is gone, and there is nothing left to release.
+            if (!_disposed) _captureGate.Release();
         }
     }
 

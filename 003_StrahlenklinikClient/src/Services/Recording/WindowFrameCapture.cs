@@ -33,7 +33,7 @@ public sealed class WindowFrameCapture : IDisposable
     /// gerastert werden, der Bereich wäre sonst leer. Der Cache holt
     /// WebView2-Bilder höchstens einmal je Sekunde.
     /// </summary>
-    private readonly Dictionary<string, WebViewPreviewCache> _webViewCaches = new(StringComparer.Ordinal);
+    private readonly Dictionary<WebView2, WebViewPreviewCache> _webViewCaches = new();
     private DateTime _lastForcedUtc = DateTime.MinValue;
 
     public WindowFrameCapture(RecordingHub? hub = null, Action<string>? log = null)
@@ -108,7 +108,7 @@ public sealed class WindowFrameCapture : IDisposable
     private void CaptureWindow(SessionRecorder session, Window window)
     {
         // The window's type name is the frame id, so two open windows of the same class share one
-        // id, pixel buffer and WebView cache.
+        // id and pixel buffer. The WebView cache belongs to the WebView2 control itself.
         var id = window.GetType().Name;
         var scale = DpiScaleOf(window);
         // Example: an 800×600 window at scale 1.5 gives a 1200×900 pixel frame.
@@ -123,7 +123,7 @@ public sealed class WindowFrameCapture : IDisposable
         BitmapSource? webViewContent = null;
         if (webView.HasValue)
         {
-            var cache = WebViewCacheFor(id, webView.Value.Item1);
+            var cache = WebViewCacheFor(webView.Value.Item1);
             cache?.RefreshIfDue();
             webViewContent = cache?.Latest;
             if (webViewContent == null)
@@ -238,16 +238,22 @@ public sealed class WindowFrameCapture : IDisposable
         }
     }
 
-    /// <summary>Erzeugt den Cache je Fenster einmal.</summary>
-    private WebViewPreviewCache? WebViewCacheFor(string windowId, FrameworkElement element)
+    /// <summary>Erzeugt den Cache je WebView2-Steuerung einmal.</summary>
+    private WebViewPreviewCache? WebViewCacheFor(FrameworkElement element)
     {
         // Elements other than WebView2 get no cache, so the frame note falls back to the default
         // text.
         if (element is not WebView2 webView) return null;
-        if (!_webViewCaches.TryGetValue(windowId, out var cache))
+        if (!_webViewCaches.TryGetValue(webView, out var cache))
         {
+            // Caches of controls whose window has been closed are released first.
+            foreach (var closed in _webViewCaches.Keys.Where(view => !view.IsLoaded).ToList())
+            {
+                _webViewCaches[closed].Dispose();
+                _webViewCaches.Remove(closed);
+            }
             cache = new WebViewPreviewCache(webView, _log);
-            _webViewCaches[windowId] = cache;
+            _webViewCaches[webView] = cache;
         }
         return cache;
     }
