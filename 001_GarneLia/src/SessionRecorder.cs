@@ -1,8 +1,6 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text.Json;
 using GarneLia.Audio;
 using GarneLia.Tracks;

@@ -1,12 +1,7 @@
 using System;
-using System.CodeDom.Compiler;
-using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Net.Http;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Ink;
-using System.Windows.Media.Animation;
 using StrahlenklinikClient.Services;
 using StrahlenklinikClient.Services.Recording;
 using StrahlenklinikClient.ViewModels;

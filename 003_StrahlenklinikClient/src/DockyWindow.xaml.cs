@@ -1,9 +1,7 @@
 using System;
-using System.CodeDom.Compiler;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using StrahlenklinikClient.Models;

@@ -1,5 +1,3 @@
-using System.Windows;
-
 namespace StrahlenklinikClient.Services;
 
 public interface IMessageService

@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using GarneLia;
-using GarneLia.Tracks;
 
 namespace StrahlenklinikClient.Services.Recording;
 
