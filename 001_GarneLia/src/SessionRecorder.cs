@@ -26,7 +26,7 @@ public sealed class SessionRecorder : IDisposable
     private int _maskedRegionsTotal;
     private WaveVoiceTrack? _voice;
     private IVoiceCaptureSource? _voiceSource;
-    private long _voiceStartOffsetMs;
+    private long _firstVoiceBufferAtMs;
     private bool _voiceStarted;
     /// <summary>
     /// Once set, this stays true. IsRecording is then false and every Record* call returns early.
@@ -172,7 +172,7 @@ public sealed class SessionRecorder : IDisposable
             if (!_voiceStarted)
             {
                 _voiceStarted = true;
-                _voiceStartOffsetMs = _clock.ElapsedMs;
+                _firstVoiceBufferAtMs = _clock.ElapsedMs;
             }
             _voice?.Write(buffer.Data, buffer.Offset, buffer.Count);
         }
@@ -442,7 +442,7 @@ public sealed class SessionRecorder : IDisposable
                 DurationMs = voiceMs,
                 // Align voice to the recording end (audio is captured until stop).
                 StartOffsetMs = Math.Max(0, durationMs - voiceMs),
-                FirstBufferAtMs = _voiceStartOffsetMs,
+                FirstBufferAtMs = _firstVoiceBufferAtMs,
             };
         }
         else
