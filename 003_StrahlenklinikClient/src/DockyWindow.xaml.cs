@@ -54,17 +54,16 @@ public partial class DockyWindow : Window
         }
         else
         {
-            var mainWindow = _owner;
             // The owner may not be laid out or positioned yet (zero size or NaN Left/Top); then
             // the window is placed on the primary work area instead.
-            if (mainWindow is not null
-                && mainWindow.ActualWidth > 0
-                && mainWindow.ActualHeight > 0
-                && !double.IsNaN(mainWindow.Left)
-                && !double.IsNaN(mainWindow.Top))
+            if (_owner is not null
+                && _owner.ActualWidth > 0
+                && _owner.ActualHeight > 0
+                && !double.IsNaN(_owner.Left)
+                && !double.IsNaN(_owner.Top))
             {
-                Left = mainWindow.Left + 24;
-                Top = mainWindow.Top + mainWindow.ActualHeight - ActualHeight - 24;
+                Left = _owner.Left + 24;
+                Top = _owner.Top + _owner.ActualHeight - ActualHeight - 24;
             }
             else
             {

@@ -60,7 +60,7 @@ public partial class MainWindow : Window, ITestHookHost
         };
         var recordingUploader = new RecordingUploader(
             recordingHttpClient,
-            msg => StrahlenklinikClient.Services.Recording.DiagnosticLog.Warn(msg));
+            msg => DiagnosticLog.Warn(msg));
         var bundleBuilder = new DebugBundleBuilder(
             ResolveFullInformationalVersion(),
             "staging");

@@ -280,10 +280,9 @@ public sealed class MainViewModel : ObservableObject
             return;
         }
 
-        var oldValue = field.Value;
         // The checked state is stored too, although only Value changes. UndoChatEdit restores by
         // IsCheckbox, so a text field gets its old Value back.
-        _chatEditUndo.Push((field, oldValue, field.Checked, field.IsDockyEdited));
+        _chatEditUndo.Push((field, field.Value, field.Checked, field.IsDockyEdited));
         UndoChatEditCommand.RaiseCanExecuteChanged();
         field.ApplyDockyValue(insert.Content);
 
@@ -1002,7 +1001,7 @@ public sealed class MainViewModel : ObservableObject
     /// Speichern-Button im Word-Reitermodus: rendert die PACE-Vorlage (Word) mit allen
     /// in der Dokumentvorschau platzierten Regionen in eine vom Benutzer gewählte .docx.
     /// </summary>
-    public async Task SaveEditedWordDocxAsync(IReadOnlyList<WordRegion> regions)
+    public async Task SaveEditedWordDocxAsync(IReadOnlyList<WordRegion>? regions)
     {
         try
         {
@@ -1160,9 +1159,8 @@ public sealed class MainViewModel : ObservableObject
         }
         catch (Exception exception)
         {
-            var message = exception is ApiException apiException ? apiException.Message : exception.Message;
             StatusText = "Korrekturen konnten nicht gespeichert werden.";
-            _messageService.ShowError("Feedback", $"Die Korrekturen konnten nicht gespeichert werden.\n\n{message}");
+            _messageService.ShowError("Feedback", $"Die Korrekturen konnten nicht gespeichert werden.\n\n{exception.Message}");
         }
         finally
         {

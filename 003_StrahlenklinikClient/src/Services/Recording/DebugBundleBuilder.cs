@@ -58,7 +58,7 @@ public sealed class DebugBundleBuilder
         // The recording id names the bundle, and without one the folder name is used. For example,
         // folder "rec-42" gives the sibling folder "rec-42-debug".
         var bundleId = !string.IsNullOrWhiteSpace(manifest.RecordingId)
-            ? manifest.RecordingId!
+            ? manifest.RecordingId
             : new DirectoryInfo(recording.Directory).Name;
         var stagingDir = Path.Combine(
             Directory.GetParent(recording.Directory)?.FullName ?? Path.GetTempPath(),

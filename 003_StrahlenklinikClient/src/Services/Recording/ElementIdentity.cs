@@ -46,9 +46,9 @@ public static class ElementIdentity
         }
 
         // With no named element in the chain, the element's type name stands alone.
-        if (segments.Count == 0) segments.Add(element!.GetType().Name);
-        var kette = string.Join("/", segments);
-        return string.IsNullOrEmpty(dataKey) ? kette : $"{kette}[{dataKey}]";
+        if (segments.Count == 0) segments.Add(element.GetType().Name);
+        var chain = string.Join("/", segments);
+        return string.IsNullOrEmpty(dataKey) ? chain : $"{chain}[{dataKey}]";
     }
 
     public static string? TypeOf(DependencyObject? element) => element?.GetType().Name;
@@ -77,19 +77,16 @@ public static class ElementIdentity
         for (var current = element; current is not null; current = ParentOf(current))
         {
             if (current is PasswordBox) return true;
-            if (current is DependencyObject d && RecordingProperties.GetSensitive(d)) return true;
+            if (RecordingProperties.GetSensitive(current)) return true;
         }
         return false;
     }
 
     private static string? NameOf(DependencyObject element)
     {
-        if (element is DependencyObject dep)
-        {
-            // An AutomationId takes precedence over x:Name.
-            var auto = dep.GetValue(AutomationProperties.AutomationIdProperty) as string;
-            if (!string.IsNullOrWhiteSpace(auto)) return auto;
-        }
+        // An AutomationId takes precedence over x:Name.
+        var auto = element.GetValue(AutomationProperties.AutomationIdProperty) as string;
+        if (!string.IsNullOrWhiteSpace(auto)) return auto;
         return element is FrameworkElement fe && !string.IsNullOrWhiteSpace(fe.Name) ? fe.Name : null;
     }
 

@@ -232,7 +232,7 @@ public sealed class UiInteractionCapture
         try
         {
             // The newly focused element comes from NewFocus, not OriginalSource.
-            var element = (e.NewFocus as DependencyObject);
+            var element = e.NewFocus as DependencyObject;
             session.RecordUi("focus-changed", ElementIdentity.Describe(element), ElementIdentity.TypeOf(element),
                 null, null, null, null, null, null, ElementIdentity.IsSensitive(element));
         }

@@ -123,7 +123,7 @@ public sealed class WindowFrameCapture : IDisposable
         BitmapSource? webViewContent = null;
         if (webView.HasValue)
         {
-            var cache = WebViewCacheFor(webView.Value.Item1);
+            var cache = WebViewCacheFor(webView.Value.Element);
             cache?.RefreshIfDue();
             webViewContent = cache?.Latest;
             if (webViewContent == null)
