@@ -27,7 +27,7 @@ public interface ITestHookHost
     /// <summary>Switches the left document tab exactly like clicking the tab header.</summary>
     Task SwitchTabAsync(string tab);
 
-    /// <summary>Main Docky action: generate, save, print.</summary>
+    /// <summary>Opens or closes the Docky window ("open", "close").</summary>
     Task DockyAsync(string action);
 
     /// <summary>
@@ -39,7 +39,7 @@ public interface ITestHookHost
     Task ResetAsync();
 
     /// <summary>
-    /// Fired when the automation run made the client busy or idle — see
+    /// Fired for each user action the client performs, whether by hand or through this hook — see
     /// <see cref="TestHookInteraction" />.
     /// </summary>
     event EventHandler<TestHookInteraction> InteractionOccurred;
