@@ -1,16 +1,22 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Input;
+using System.Windows.Navigation;
+using Microsoft.Web.WebView2.Core;
 using StrahlenklinikClient.Models;
 using StrahlenklinikClient.Services;
 using StrahlenklinikClient.Services.Recording;
@@ -91,10 +97,10 @@ public partial class MainWindow : Window, ITestHookHost
     /// </summary>
     private static string ResolveInformationalVersion()
     {
-        var assembly = System.Reflection.Assembly.GetExecutingAssembly();
+        var assembly = Assembly.GetExecutingAssembly();
         var info = assembly
-            .GetCustomAttributes(typeof(System.Reflection.AssemblyInformationalVersionAttribute), false)
-            .OfType<System.Reflection.AssemblyInformationalVersionAttribute>()
+            .GetCustomAttributes(typeof(AssemblyInformationalVersionAttribute), false)
+            .OfType<AssemblyInformationalVersionAttribute>()
             .FirstOrDefault();
         if (!string.IsNullOrWhiteSpace(info?.InformationalVersion))
         {
@@ -113,10 +119,10 @@ public partial class MainWindow : Window, ITestHookHost
     /// </summary>
     private static string ResolveFullInformationalVersion()
     {
-        var assembly = System.Reflection.Assembly.GetExecutingAssembly();
+        var assembly = Assembly.GetExecutingAssembly();
         var info = assembly
-            .GetCustomAttributes(typeof(System.Reflection.AssemblyInformationalVersionAttribute), false)
-            .OfType<System.Reflection.AssemblyInformationalVersionAttribute>()
+            .GetCustomAttributes(typeof(AssemblyInformationalVersionAttribute), false)
+            .OfType<AssemblyInformationalVersionAttribute>()
             .FirstOrDefault();
         return !string.IsNullOrWhiteSpace(info?.InformationalVersion)
             ? info!.InformationalVersion
@@ -227,7 +233,7 @@ public partial class MainWindow : Window, ITestHookHost
             PdfWebView.CoreWebView2.SetVirtualHostNameToFolderMapping(
                 PdfJsViewerHost,
                 pdfJsRoot,
-                Microsoft.Web.WebView2.Core.CoreWebView2HostResourceAccessKind.Allow);
+                CoreWebView2HostResourceAccessKind.Allow);
 
             PdfWebView.Source = new Uri(PdfJsViewerUri);
         }
@@ -254,7 +260,7 @@ public partial class MainWindow : Window, ITestHookHost
     {
         Recording.Toggle();
         // The switch shows whether a recording runs, also after a failed start.
-        if (sender is System.Windows.Controls.Primitives.ToggleButton toggle)
+        if (sender is ToggleButton toggle)
         {
             toggle.IsChecked = GarneLia.RecordingHub.Instance.IsRecording;
         }
@@ -286,7 +292,7 @@ public partial class MainWindow : Window, ITestHookHost
     /// failure (404, host-unreachable, blocked scheme, …) we surface the
     /// status code instead of leaving the user staring at a silent blank.
     /// </summary>
-    private async void PdfWebView_OnNavigationCompleted(object? sender, Microsoft.Web.WebView2.Core.CoreWebView2NavigationCompletedEventArgs e)
+    private async void PdfWebView_OnNavigationCompleted(object? sender, CoreWebView2NavigationCompletedEventArgs e)
     {
         if (!e.IsSuccess)
         {
@@ -306,7 +312,7 @@ public partial class MainWindow : Window, ITestHookHost
     /// Strips the native WebView2 context menu down to "copy". Read
     /// access is allowed, persistence on disk is intentionally not.
     /// </summary>
-    private static void PdfWebView_OnContextMenuRequested(object? sender, Microsoft.Web.WebView2.Core.CoreWebView2ContextMenuRequestedEventArgs e)
+    private static void PdfWebView_OnContextMenuRequested(object? sender, CoreWebView2ContextMenuRequestedEventArgs e)
     {
         var items = e.MenuItems;
         // The loop iterates backwards so that RemoveAt does not shift items that have not been
@@ -346,7 +352,7 @@ public partial class MainWindow : Window, ITestHookHost
         await LoadPendingPdfAsync();
     }
 
-    private void ViewModel_OnPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    private void ViewModel_OnPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
         if (string.Equals(e.PropertyName, nameof(MainViewModel.Results), StringComparison.Ordinal))
         {
@@ -397,7 +403,7 @@ public partial class MainWindow : Window, ITestHookHost
 
     /// <summary>Capture-only: record value/checkbox edits by field key so the
     /// catalog records what the doctor actually saw.</summary>
-    private void PaceField_OnPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    private void PaceField_OnPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
         // Fields without a key are never recorded.
         if (sender is not PaceField field || string.IsNullOrWhiteSpace(field.Key))
@@ -623,13 +629,13 @@ public partial class MainWindow : Window, ITestHookHost
     // here would bring the whole window down for a transient COM error.
     private static void TrySetClipboard(string text)
     {
-        try { System.Windows.Clipboard.SetText(text); } catch { /* best-effort */ }
+        try { Clipboard.SetText(text); } catch { /* best-effort */ }
     }
 
     // ------- Multi-PDF drop handling -------
     // Keeps only existing files with a .pdf extension.
     // Returns true if at least one PDF survived the filter.
-    private static bool TryGetPdfPaths(System.Windows.IDataObject dataObject, out IReadOnlyList<string> pdfPaths)
+    private static bool TryGetPdfPaths(IDataObject dataObject, out IReadOnlyList<string> pdfPaths)
     {
         pdfPaths = Array.Empty<string>();
         if (!dataObject.GetDataPresent(DataFormats.FileDrop))
@@ -841,7 +847,7 @@ public partial class MainWindow : Window, ITestHookHost
     }
 
     /// <summary>Drag the resize grip to change the height of the field's TextBox (minimum 26 px).</summary>
-    private void FieldResizeGrip_OnDragDelta(object sender, System.Windows.Controls.Primitives.DragDeltaEventArgs e)
+    private void FieldResizeGrip_OnDragDelta(object sender, DragDeltaEventArgs e)
     {
         if (sender is not FrameworkElement { Parent: Grid grid }) return;
         var box = grid.Children.OfType<TextBox>().FirstOrDefault();
@@ -878,7 +884,7 @@ public partial class MainWindow : Window, ITestHookHost
 
     /// <summary>Opens guideline links in the default browser; WPF blocks
     /// Hyperlink navigation otherwise.</summary>
-    private void GuidelineLink_OnRequestNavigate(object sender, System.Windows.Navigation.RequestNavigateEventArgs e)
+    private void GuidelineLink_OnRequestNavigate(object sender, RequestNavigateEventArgs e)
     {
         // Only absolute http or https links are handed to the shell. Any other link is swallowed.
         var uri = e.Uri is { IsAbsoluteUri: true } link
@@ -889,7 +895,7 @@ public partial class MainWindow : Window, ITestHookHost
         {
             try
             {
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(uri) { UseShellExecute = true });
+                Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true });
             }
             catch { }
         }

@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using System.Text.RegularExpressions;
 
 namespace StrahlenklinikClient.Models;
 
@@ -49,15 +50,15 @@ public sealed class ChatMessage
         if (string.IsNullOrEmpty(s)) return string.Empty;
 
         // [text](url) → text
-        s = System.Text.RegularExpressions.Regex.Replace(s, @"\[([^\]]+)\]\([^)]*\)", "$1");
+        s = Regex.Replace(s, @"\[([^\]]+)\]\([^)]*\)", "$1");
         // Überschriften, Zitate, Aufzählungen
-        s = System.Text.RegularExpressions.Regex.Replace(s, @"(?m)^\s{0,3}#{1,6}\s*", "");
-        s = System.Text.RegularExpressions.Regex.Replace(s, @"(?m)^\s{0,3}>\s?", "");
+        s = Regex.Replace(s, @"(?m)^\s{0,3}#{1,6}\s*", "");
+        s = Regex.Replace(s, @"(?m)^\s{0,3}>\s?", "");
         // Only "-" or "*" list markers followed by whitespace become bullets; numbered lists are
         // left as they are. Bullets go first, so a list marker is not paired with a later asterisk.
-        s = System.Text.RegularExpressions.Regex.Replace(s, @"(?m)^\s{0,3}[-*]\s+", "• ");
+        s = Regex.Replace(s, @"(?m)^\s{0,3}[-*]\s+", "• ");
         // Fett / Kursiv / Codespan
-        s = System.Text.RegularExpressions.Regex.Replace(s, @"(\*\*|\*|__|_|`)(.*?)\1", "$2");
+        s = Regex.Replace(s, @"(\*\*|\*|__|_|`)(.*?)\1", "$2");
         // Übrig gebliebene Zeichen ohne Gegenstück
         s = s.Replace("**", "").Replace("`", "");
         return s.Trim();

@@ -39,7 +39,7 @@ public sealed class StructuredResult
             if (PatientInfo is null)
                 return "Keine Patienteninformation vom Backend geliefert.";
 
-            var parts = new System.Collections.Generic.List<string>();
+            var parts = new List<string>();
             if (!string.IsNullOrWhiteSpace(PatientInfo.Name))
                 parts.Add(PatientInfo.Name!);
             if (!string.IsNullOrWhiteSpace(PatientInfo.BirthDate))
@@ -55,19 +55,19 @@ public sealed class StructuredResult
     public string SearchablePdfBase64 { get; set; } = string.Empty;
 
     [JsonPropertyName("icd10")]
-    public System.Collections.Generic.List<AnchoredDiagnosis> Icd10 { get; set; } = new();
+    public List<AnchoredDiagnosis> Icd10 { get; set; } = new();
 
     /// <summary>
     /// Lab entries are kept as raw JSON elements, with no fixed schema on the client.
     /// </summary>
     [JsonPropertyName("labs")]
-    public System.Collections.Generic.List<JsonElement> Labs { get; set; } = new();
+    public List<JsonElement> Labs { get; set; } = new();
 
     [JsonPropertyName("maskFields")]
-    public System.Collections.Generic.List<MaskField> MaskFields { get; set; } = new();
+    public List<MaskField> MaskFields { get; set; } = new();
 
     [JsonPropertyName("pace")]
-    public System.Collections.Generic.List<PaceField> Pace { get; set; } = new();
+    public List<PaceField> Pace { get; set; } = new();
 
     [JsonPropertyName("documentText")]
     public string DocumentText { get; set; } = string.Empty;

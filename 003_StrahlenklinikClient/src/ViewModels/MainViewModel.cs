@@ -1,6 +1,8 @@
 using System.Collections.ObjectModel;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Windows.Threading;
 using StrahlenklinikClient.Models;
 using StrahlenklinikClient.Services;
@@ -637,7 +639,7 @@ public sealed class MainViewModel : ObservableObject
         }
 
         // Format "x+y".
-        var plusMatch = System.Text.RegularExpressions.Regex.Match(raw, @"(\d)\s*\+\s*(\d)");
+        var plusMatch = Regex.Match(raw, @"(\d)\s*\+\s*(\d)");
         if (plusMatch.Success)
         {
             // Each group is a single digit, so int.Parse cannot fail here and the sum lies between
@@ -650,7 +652,7 @@ public sealed class MainViewModel : ObservableObject
         }
 
         // Sonst die erste Zahl im Feld.
-        var numberMatch = System.Text.RegularExpressions.Regex.Match(raw, @"\d+");
+        var numberMatch = Regex.Match(raw, @"\d+");
         if (numberMatch.Success
             && int.TryParse(numberMatch.Value, out var score)
             && score is >= 2 and <= 10)
@@ -671,8 +673,8 @@ public sealed class MainViewModel : ObservableObject
         // The fixed formats are tried first with the invariant culture, then a lenient parse with
         // the current culture. Only when both fail is the age unknown.
         if (!DateTime.TryParseExact(birthDate.Trim(), new[] { "dd.MM.yyyy", "d.M.yyyy", "yyyy-MM-dd", "yyyy-MM-ddTHH:mm:ss" },
-                System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var dob) &&
-            !DateTime.TryParse(birthDate.Trim(), System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out dob))
+                CultureInfo.InvariantCulture, DateTimeStyles.None, out var dob) &&
+            !DateTime.TryParse(birthDate.Trim(), CultureInfo.CurrentCulture, DateTimeStyles.None, out dob))
         {
             return null;
         }

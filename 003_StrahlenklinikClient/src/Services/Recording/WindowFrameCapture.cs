@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using System.Windows.Threading;
 using GarneLia;
 using GarneLia.Tracks;
 using Microsoft.Web.WebView2.Wpf;
@@ -17,7 +18,7 @@ namespace StrahlenklinikClient.Services.Recording;
 public sealed class WindowFrameCapture : IDisposable
 {
     private readonly RecordingHub _hub;
-    private readonly System.Windows.Threading.DispatcherTimer _timer;
+    private readonly DispatcherTimer _timer;
     private readonly Action<string>? _log;
     private bool _capturing;
     private bool _disposed;
@@ -41,7 +42,7 @@ public sealed class WindowFrameCapture : IDisposable
         _hub = hub ?? RecordingHub.Instance;
         _log = log;
         // Background priority lets ticks run only after pending input and rendering work.
-        _timer = new System.Windows.Threading.DispatcherTimer(System.Windows.Threading.DispatcherPriority.Background);
+        _timer = new DispatcherTimer(DispatcherPriority.Background);
         _timer.Tick += (_, _) => CaptureAll();
     }
 
