@@ -105,7 +105,7 @@ public partial class MainWindow : Window, ITestHookHost
         if (!string.IsNullOrWhiteSpace(info?.InformationalVersion))
         {
             // Source-Revision-Id emits "1.2.0+abcdef0"; we only show the version half in the title.
-            var plus = info!.InformationalVersion.IndexOf('+');
+            var plus = info.InformationalVersion.IndexOf('+');
             return plus >= 0 ? info.InformationalVersion[..plus] : info.InformationalVersion;
         }
         // With neither attribute nor assembly version available, the title shows the literal
@@ -125,7 +125,7 @@ public partial class MainWindow : Window, ITestHookHost
             .OfType<AssemblyInformationalVersionAttribute>()
             .FirstOrDefault();
         return !string.IsNullOrWhiteSpace(info?.InformationalVersion)
-            ? info!.InformationalVersion
+            ? info.InformationalVersion
             : assembly.GetName().Version?.ToString() ?? "unbekannt";
     }
 

@@ -41,9 +41,9 @@ public sealed class StructuredResult
 
             var parts = new List<string>();
             if (!string.IsNullOrWhiteSpace(PatientInfo.Name))
-                parts.Add(PatientInfo.Name!);
+                parts.Add(PatientInfo.Name);
             if (!string.IsNullOrWhiteSpace(PatientInfo.BirthDate))
-                parts.Add(PatientInfo.BirthDate!.Trim());
+                parts.Add(PatientInfo.BirthDate.Trim());
 
             return parts.Count > 0
                 ? string.Join("  |  ", parts)

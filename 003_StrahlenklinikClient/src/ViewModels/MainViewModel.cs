@@ -1095,12 +1095,11 @@ public sealed class MainViewModel : ObservableObject
             var patientLabel = string.Concat((patient?.Name ?? "Patient").Split(Path.GetInvalidFileNameChars()));
             var isDocx = export == PaceExport.TemplateDocx;
             var fileBase = export == PaceExport.General ? "PACE" : "PACE_Vorlage";
-            var extension = isDocx ? ".docx" : ".pdf";
             // Word exports go through the generic save dialog with a .docx filter, and both PDF
             // variants use SavePdfFile.
             var target = isDocx
                 ? _fileDialogService.SaveFile($"{fileBase}_{patientLabel}.docx", "Word-Dokumente (*.docx)|*.docx", ".docx", "PACE-Vorlage (Word) speichern")
-                : _fileDialogService.SavePdfFile($"{fileBase}_{patientLabel}{extension}");
+                : _fileDialogService.SavePdfFile($"{fileBase}_{patientLabel}.pdf");
             if (string.IsNullOrWhiteSpace(target))
             {
                 return;
@@ -1325,8 +1324,7 @@ public sealed class MainViewModel : ObservableObject
             PatientSearchResults.Clear();
             IsPatientSuggestionsOpen = false;
             StatusText = "Patientensuche nicht verfügbar.";
-            var mapped = ConnectionErrorMapper.MapToUserMessage(exception);
-            var message = mapped ?? exception.Message;
+            var message = ConnectionErrorMapper.MapToUserMessage(exception) ?? exception.Message;
             _messageService.ShowError("Patientensuche", $"Die Patientensuche ist fehlgeschlagen.\n\n{message}");
         }
     }
