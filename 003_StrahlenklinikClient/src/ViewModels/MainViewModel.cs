@@ -439,7 +439,8 @@ public sealed class MainViewModel : ObservableObject
                 SubmitFeedbackCommand.RaiseCanExecuteChanged();
                 AddDocumentCommand.RaiseCanExecuteChanged();
                 SendChatCommand.RaiseCanExecuteChanged();
-                // Chat edits belong to the fields of the replaced result, so they can no longer be undone.
+                // Chat edits belong to the fields of the replaced result, so they can no longer be
+                // undone.
                 _chatEditUndo.Clear();
                 UndoChatEditCommand.RaiseCanExecuteChanged();
             }
